@@ -50,12 +50,12 @@ sealed class OwnedProcess : IDisposable
     public async Task<int?> WaitAsync(TimeSpan timeout, CancellationToken token)
     {
         var clock = Stopwatch.StartNew();
-        while (ExitCode is null)
+        while (true)
         {
+            if (ExitCode is { } code) return code;
             if (clock.Elapsed >= timeout) return null;
             await Task.Delay(50, token);
         }
-        return ExitCode;
     }
 
     public void Dispose()
