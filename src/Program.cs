@@ -21,7 +21,7 @@ static class Program
         using var identity = WindowsIdentity.GetCurrent();
         var elevated = new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
         if (!elevated) return 4;
-        using var mutex = new Semaphore(1, 1, "Global\\LannoraWindowsTestEngine-v1");
+        using var semaphore = new Semaphore(1, 1, "Global\\LannoraWindowsTestEngine-v1");
         var owns = false;
         OwnedProcess? engine = null;
         using var lifetime = new CancellationTokenSource();
@@ -40,7 +40,7 @@ static class Program
             // The named semaphore has a count of one, so across sessions only one helper can hold
             // the engine; WaitOne(0) does not block, and a second helper reports ENGINE_CONFLICT
             // and exits with 6.
-            owns = mutex.WaitOne(0);
+            owns = semaphore.WaitOne(0);
             if (!owns)
             {
                 await Wire.WriteAsync(client, new Reply(false,"Error","ENGINE_CONFLICT"), lifetime.Token);
@@ -150,7 +150,7 @@ static class Program
             engine?.Dispose();
             // Release only when WaitOne succeeded, otherwise Release would exceed the maximum
             // count of one and throw.
-            if (owns) mutex.Release();
+            if (owns) semaphore.Release();
         }
     }
 
