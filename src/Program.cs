@@ -206,7 +206,11 @@ internal static class Native
             SchedulingClass;
     }
     [StructLayout(LayoutKind.Sequential)]
-    internal struct IoCounters { public ulong A,B,C,D,E,F; }
+    internal struct IoCounters
+    {
+        public ulong ReadOperationCount, WriteOperationCount, OtherOperationCount, ReadTransferCount,
+            WriteTransferCount, OtherTransferCount;
+    }
     [StructLayout(LayoutKind.Sequential)]
     internal struct ExtendedLimits
     {
